@@ -103,6 +103,7 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() where T : class => components.OfType<T>().FirstOrDefault();
+        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -110,6 +111,15 @@ namespace UnityEngine
         {
             var comp = (Component)Activator.CreateInstance(type);
             comp.Attach(this);
+            // As the engine's serializer does, a serialized field of a plain [Serializable] class is
+            // never left null.
+            foreach (FieldInfo f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+            {
+                Type t = f.FieldType;
+                if (IsSerialized(f) && f.GetValue(comp) == null && t.IsClass && t.IsSerializable && !typeof(Object).IsAssignableFrom(t)
+                    && t != typeof(string) && !typeof(IEnumerable).IsAssignableFrom(t) && t.GetConstructor(Type.EmptyTypes) != null)
+                    f.SetValue(comp, Activator.CreateInstance(t));
+            }
             components.Add(comp);
             if (activeInHierarchy && EngineHost.building == 0) EngineHost.Wake(comp);
             return comp;

@@ -289,7 +289,7 @@ namespace UnityEngine
         internal static Quaternion Euler(Vector3 angles) => new Quaternion { euler = angles };
         public static Quaternion AngleAxis(float angle, Vector3 axis) => Euler(axis * angle);
         public Vector3 eulerAngles => new Vector3(Wrap(euler.x), Wrap(euler.y), Wrap(euler.z));
-        static float Wrap(float a) { a %= 360f; return a < 0 ? a + 360f : a; }
+        static float Wrap(float a) { a %= 360f; return (a < 0 ? a + 360f : a) + 0f; }
     }
 
     public struct Color
