@@ -171,8 +171,10 @@ namespace UnityEngine
         public void SetVector(int id, Vector4 value) => Set(id, value);
         public void SetColor(int id, Color value) => Set(id, value);
         public void SetTexture(int id, Texture value) => Set(id, value);
-        public void SetTextureOffset(int id, Vector2 value) => Set(id, value);
-        public void SetTextureScale(int id, Vector2 value) => Set(id, value);
+        // Kept apart from the texture, as Unity's NAME_ST (scale x, y, offset x, y).
+        Vector4 ST(int id) => values.TryGetValue(Shader.names[id] + "_ST", out object v) ? (Vector4)v : new Vector4(1, 1, 0, 0);
+        public void SetTextureOffset(int id, Vector2 value) { Vector4 st = ST(id); values[Shader.names[id] + "_ST"] = new Vector4(st.x, st.y, value.x, value.y); }
+        public void SetTextureScale(int id, Vector2 value) { Vector4 st = ST(id); values[Shader.names[id] + "_ST"] = new Vector4(value.x, value.y, st.z, st.w); }
     }
 
     public class Texture : Object
