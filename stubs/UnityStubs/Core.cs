@@ -6,6 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 
 namespace UnityEngine
 {
@@ -116,7 +117,7 @@ namespace UnityEngine
             foreach (FieldInfo f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
                 Type t = f.FieldType;
-                if (IsSerialized(f) && f.GetValue(comp) == null && t.IsClass && t.IsSerializable && !typeof(Object).IsAssignableFrom(t)
+                if (IsSerialized(f) && f.GetValue(comp) == null && t.IsClass && (t.Attributes & TypeAttributes.Serializable) != 0 && !typeof(Object).IsAssignableFrom(t)
                     && t != typeof(string) && !typeof(IEnumerable).IsAssignableFrom(t) && t.GetConstructor(Type.EmptyTypes) != null)
                     f.SetValue(comp, Activator.CreateInstance(t));
             }
@@ -168,7 +169,7 @@ namespace UnityEngine
 
         static bool IsSerialized(FieldInfo f)
         {
-            if (f.IsStatic || f.IsNotSerialized || f.IsInitOnly) return false;
+            if (f.IsStatic || (f.Attributes & FieldAttributes.NotSerialized) != 0 || f.IsInitOnly) return false;
             if (typeof(Delegate).IsAssignableFrom(f.FieldType) || typeof(Events.UnityEvent).IsAssignableFrom(f.FieldType)) return false;
             return f.IsPublic || f.IsDefined(typeof(SerializeField));
         }
@@ -190,7 +191,7 @@ namespace UnityEngine
                 foreach (object item in list) copy.Add(CloneValue(item, map));
                 return copy;
             }
-            if (value.GetType().IsSerializable)
+            if ((value.GetType().Attributes & TypeAttributes.Serializable) != 0)
             {
                 object copy = Activator.CreateInstance(value.GetType());
                 foreach (FieldInfo f in value.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
@@ -576,8 +577,12 @@ namespace UnityEngine
                 methods[(type, message)] = method;
             }
             if (method == null) return;
+            // As under the engine's own context, nothing waits for an async message to finish.
+            SynchronizationContext context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
             try { method.Invoke(target, method.GetParameters().Length == 1 ? new[] { arg } : null); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+            finally { SynchronizationContext.SetSynchronizationContext(context); }
         }
     }
 }
