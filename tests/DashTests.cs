@@ -8,28 +8,6 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
-static class LocalHttp
-{
-    static readonly HttpClient Http = new HttpClient();
-
-    public static string Send(string url, HttpMethod method, string token = null, string json = null)
-    {
-        var request = new HttpRequestMessage(method, url);
-        if (token != null) request.Headers.Add("Authorization", "Bearer " + token);
-        if (json != null) request.Content = new StringContent(json, Encoding.UTF8, "application/json");
-        return new StreamReader(Http.Send(request).Content.ReadAsStream()).ReadToEnd();
-    }
-
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-}
-
 public class DashTests : GameTest
 {
     public DashTests(ServerFixture server) : base(server) { }

@@ -11,8 +11,6 @@ public class FunTargetTests : GameTest
 {
     public FunTargetTests(ServerFixture server) : base(server) { }
 
-    static readonly HttpClient Http = new HttpClient();
-
     int Mark() => Logged.Length;
     bool Since(int mark, string text) => Logged.IndexOf(text, mark, StringComparison.Ordinal) >= 0;
     string Text(string name) => Regex.Match(Line(name) ?? "", "\"(.*)\"").Groups[1].Value;
@@ -38,13 +36,8 @@ public class FunTargetTests : GameTest
         return int.Parse(Regex.Match(Logged.Substring(mark), @"Round Result: (\d)").Groups[1].Value);
     }
 
-    long ServerCoins()
-    {
-        var request = new HttpRequestMessage(HttpMethod.Get, Server.Url + "api/users/profile");
-        request.Headers.Add("Authorization", "Bearer " + GS.instance.loginData.token);
-        string body = Http.Send(request).Content.ReadAsStringAsync().Result;
-        return long.Parse(Regex.Match(body, "\"coins\":(\\d+)").Groups[1].Value);
-    }
+    long ServerCoins() =>
+        long.Parse(Regex.Match(LocalHttp.Send(Server.Url + "api/users/profile", HttpMethod.Get, GS.instance.loginData.token), "\"coins\":(\\d+)").Groups[1].Value);
 
     static string Slot(int number) => "slot" + number;
 
@@ -180,7 +173,7 @@ public class FunTargetTests : GameTest
     {
         string email = Enter();
         string json = "{\"email\":\"" + email + "\",\"password\":\"secret1\",\"deviceId\":\"other-device\"}";
-        Http.PostAsync(Server.Url + "api/users/login", new StringContent(json, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+        Assert.Contains("accessToken", LocalHttp.Send(Server.Url + "api/users/login", HttpMethod.Post, null, json));
         UntilShown("\"LOG OUT IN 5...\"", 5);
         var clock = Stopwatch.StartNew();
         UntilShown("\"LOG OUT IN 1...\"", 6);

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -11,6 +12,29 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
+/// <summary>Plain HTTP for the tests' own calls to a server.</summary>
+static class LocalHttp
+{
+    static readonly HttpClient Http = new HttpClient();
+
+    public static string Send(string url, HttpMethod method, string token = null, string json = null)
+    {
+        var request = new HttpRequestMessage(method, url);
+        if (token != null) request.Headers.Add("Authorization", "Bearer " + token);
+        if (json != null) request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+        return new StreamReader(Http.Send(request).Content.ReadAsStream()).ReadToEnd();
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
+
 /// <summary>The game server stand-in, started once for all tests with short rounds.</summary>
 public sealed class ServerFixture : IDisposable
 {
@@ -19,10 +43,7 @@ public sealed class ServerFixture : IDisposable
 
     public ServerFixture()
     {
-        var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        int port = LocalHttp.FreePort();
         Url = "http://127.0.0.1:" + port + "/";
 
         string root = AppContext.BaseDirectory;
