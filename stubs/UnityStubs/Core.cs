@@ -10,7 +10,7 @@ using System.Threading;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
     public enum Space { World, Self }
 
     public class Object
@@ -28,7 +28,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => ReferenceEquals(this, other) || (other == null && !this);
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
-        public override string ToString() => name + " (" + GetType().Name + ")";
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
 
@@ -403,7 +402,6 @@ namespace UnityEngine
 
         /// <summary>Builds the named scene's objects; the engine wakes them once it returns.</summary>
         public static Action<string> SceneLoader;
-        public static bool Running => !quitting;
         /// <summary>The scene loaded last.</summary>
         public static string Scene { get; private set; }
 
