@@ -137,12 +137,16 @@ public static class Game
         }) { IsBackground = true }.Start();
 
         Start();
-        while (EngineHost.Step())
+        // Each command comes before its frame, and the first waits a moment for input given before
+        // the start (piped in, or typed during the build), so that it comes before the first frame.
+        int firstWait = 500;
+        do
         {
-            if (commands.TryTake(out string line) && !Do(line)) break;
+            if (commands.TryTake(out string line, firstWait) && !Do(line)) break;
             if (commands.IsCompleted) break;
+            firstWait = 0;
             Thread.Sleep(15);
-        }
+        } while (EngineHost.Step());
         EngineHost.Reset();
         Thread.Sleep(200);
     }

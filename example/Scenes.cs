@@ -148,6 +148,13 @@ public static class Scenes
 
         InputField betField = Add<InputField>(manager.transform, "betField");
         Action(manager.transform, "betButton", () => manager.apiManager.SubmitBetJson(betField.text));
+        Action(manager.transform, "balanceButton", manager.apiManager.CallWinningBalanceAPI);
+        Action(manager.transform, "exitButton", () =>
+        {
+            QuitPopup popup = UnityEngine.Object.Instantiate(GS.instance.quitPopup, manager.transform);
+            popup.isExit = true;
+            popup.transform.SetAsLastSibling();
+        });
         Action(manager.transform, "spinButton", () => { diamond.SetSpinning(true); rotate.StartSpin(); });
         Action(manager.transform, "stopButton", () => { diamond.SetSpinning(false); rotate.StopSpin(); });
     }

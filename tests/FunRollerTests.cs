@@ -51,7 +51,7 @@ public class FunRollerTests : GameTest
     float Turned(double seconds) { float a = Angle(); Game.Run(seconds); return (Angle() - a + 360) % 360; }
 
     [Fact]
-    public void WinningsAreClaimedABetTakesItsCoinsAndARefusedBetShowsTheServerMessage()
+    public void WinningsAreClaimedABetTakesItsCoinsAndARefusedBetShowsTheServerMessageAndExitReturnsToTheDashboard()
     {
         Register();
         ToRoller();
@@ -62,10 +62,7 @@ public class FunRollerTests : GameTest
         string token = GS.instance.loginData.token;
         Until(() => LocalHttp.Send(Server.Url + "api/ro/users/winning-balance", HttpMethod.Get, token).Contains("\"pendingWinningCoins\":36"), 10, "the draw");
 
-        // The scene reads the winnings when it starts.
-        EngineHost.Reset();
-        StartToDash();
-        ToRoller();
+        Do("click balanceButton");
         UntilShown("winningCoinsText \"36\"");
         int mark = Mark();
         Do("click takeButton");
@@ -79,6 +76,11 @@ public class FunRollerTests : GameTest
         Assert.Equal("Insufficient coins", Bet(Bet17.Replace("AMOUNT", "100000")));
         Game.Run(0.5);
         Assert.Contains("coinsText \"989\"", Screen);
+
+        Do("click exitButton");
+        UntilShown("yesButton [button]");
+        Do("click yesButton");
+        Until(() => EngineHost.Scene == "Dash", 5, "Dash");
     }
 
     [Fact]
