@@ -42,7 +42,7 @@ public static class Game
         {
             case "click":
                 var buttons = Visible().Select(go => go.GetComponent<Button>())
-                    .Where(b => b != null && b.name == name && b.interactable).ToList();
+                    .Where(b => b != null && b.name == name && b.interactable && !Covered(b.gameObject)).ToList();
                 int index = words.Length > 2 && int.TryParse(words[2], out int n) ? n - 1 : buttons.Count - 1;
                 if (index < 0 || index >= buttons.Count) Console.WriteLine("No active, interactable button " + name);
                 else buttons[index].onClick.Invoke();
@@ -89,6 +89,17 @@ public static class Game
 
     static System.Collections.Generic.IEnumerable<GameObject> Shown(GameObject go) =>
         IsShown(go) ? new[] { go }.Concat(go.transform.Cast<Transform>().SelectMany(t => Shown(t.gameObject))) : Enumerable.Empty<GameObject>();
+
+    // A canvas group that blocks raycasts catches the taps on what lies before it, even when it is
+    // faded out.
+    static bool Covered(GameObject go)
+    {
+        var drawn = EngineHost.Roots.SelectMany(All).ToList();
+        return drawn.Skip(drawn.IndexOf(go) + 1).Any(o => o.activeInHierarchy && o.GetComponent<CanvasGroup>() is CanvasGroup group && group.blocksRaycasts);
+    }
+
+    static System.Collections.Generic.IEnumerable<GameObject> All(GameObject go) =>
+        new[] { go }.Concat(go.transform.Cast<Transform>().SelectMany(t => All(t.gameObject)));
 
     static bool IsShown(GameObject go) =>
         go.activeInHierarchy && !(go.transform.localScale.x == 0 && go.transform.localScale.y == 0)

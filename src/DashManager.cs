@@ -108,7 +108,7 @@ public class DashManager : MonoBehaviour
             yield break;
 		}
 
-		UnityWebRequest www = UnityWebRequest.Get(url);
+		using UnityWebRequest www = UnityWebRequest.Get(url);
 		www.SetRequestHeader("Authorization", "Bearer " + token);
 
 		yield return www.SendWebRequest();
@@ -232,7 +232,7 @@ public class DashManager : MonoBehaviour
 			yield break;
 		}
 
-		UnityWebRequest www = UnityWebRequest.Delete(url);
+		using UnityWebRequest www = UnityWebRequest.Delete(url);
 		www.SetRequestHeader("Authorization", "Bearer " + token);
 
 		yield return www.SendWebRequest();
@@ -261,10 +261,10 @@ public class DashManager : MonoBehaviour
 
 			if (www.error.Contains("timed out"))
 			{
-				ShowTimeoutPopup();
+				ShowTimeoutPopup(DelateAccount);
 			}
             else
-                ShowTimeoutPopup();
+                ShowTimeoutPopup(DelateAccount);
         }
 
         loaddingPage.SetActive(false);
@@ -361,7 +361,7 @@ public class DashManager : MonoBehaviour
         SceneManager.LoadScene("FunTarget");
 	}
 
-    void ShowTimeoutPopup()
+    void ShowTimeoutPopup(System.Action retry = null)
     {
         GameObject popupObj =
             Instantiate(GS.instance.timeoutPopupPrefab, transform);
@@ -373,12 +373,11 @@ public class DashManager : MonoBehaviour
             "Request Timed Out!\nPlease check your internet and try again."
         );
 
-        // Retry always requests the profile again, even when the popup was raised by a failed
-        // delete.
-        popup.onRetry =  () =>
+        // Retry runs the failed call again: the given one, else the profile request.
+        popup.onRetry = retry ?? (() =>
         {
             CallGetProfileAPI(GS.instance.loginData.token);
-        };
+        });
     }
 
     /// <summary>

@@ -117,7 +117,7 @@ public class FunRollerManager : MonoBehaviour
             yield break;
         }
 
-        UnityWebRequest www = UnityWebRequest.Get(GS.instance.URL + "api/users/profile");
+        using UnityWebRequest www = UnityWebRequest.Get(GS.instance.URL + "api/users/profile");
         www.SetRequestHeader("Authorization", "Bearer " + token);
 
         yield return www.SendWebRequest();

@@ -100,7 +100,7 @@ public class FunTargetApiManager : MonoBehaviour
 
         byte[] jsonBytes = System.Text.Encoding.UTF8.GetBytes(jsonString);
 
-        UnityWebRequest www = new UnityWebRequest(url, "POST");
+        using UnityWebRequest www = new UnityWebRequest(url, "POST");
         www.uploadHandler = new UploadHandlerRaw(jsonBytes);
         www.downloadHandler = new DownloadHandlerBuffer();
 
@@ -223,16 +223,18 @@ public class FunTargetApiManager : MonoBehaviour
 
 
         // This check runs after the overlay is shown and the button disabled, so an empty token
-        // leaves both in that state.
+        // restores both.
         if (string.IsNullOrEmpty(token))
         {
             Debug.LogError("❌ No token found!");
+            FunTargetUIManager.instance.takeButton.interactable = true;
+            FunTargetUIManager.instance.ShowLoading(false);
             yield break;
         }
 
         string url = GS.instance.URL + GS.instance.URLEndPoint + "api/users/claim-winnings";
 
-        UnityWebRequest www = UnityWebRequest.PostWwwForm(url, "");
+        using UnityWebRequest www = UnityWebRequest.PostWwwForm(url, "");
         www.SetRequestHeader("Authorization", "Bearer " + token);
 
         yield return www.SendWebRequest();
@@ -267,6 +269,8 @@ public class FunTargetApiManager : MonoBehaviour
         if (!GS.instance.IsInternetAvailable())
         {
             Instantiate(GS.instance.InternetAlertPopup, transform);
+            // A bid or claim showed the overlay before this refresh.
+            FunTargetUIManager.instance.ShowLoading(false);
             yield break;
         }
 
@@ -274,7 +278,7 @@ public class FunTargetApiManager : MonoBehaviour
         // Unlike the other endpoints, this URL omits URLEndPoint.
         string url = GS.instance.URL + "api/users/profile";
 
-        UnityWebRequest www = UnityWebRequest.Get(url);
+        using UnityWebRequest www = UnityWebRequest.Get(url);
         www.SetRequestHeader("Authorization", "Bearer " + token);
 
         yield return www.SendWebRequest();
@@ -310,7 +314,7 @@ public class FunTargetApiManager : MonoBehaviour
         }
 
         string url = GS.instance.URL + GS.instance.URLEndPoint + "api/users/winning-balance";
-        UnityWebRequest www = UnityWebRequest.Get(url);
+        using UnityWebRequest www = UnityWebRequest.Get(url);
         www.SetRequestHeader("Authorization", "Bearer " + token);
 
         yield return www.SendWebRequest();

@@ -82,8 +82,7 @@ public class FunTargetSelectBetManager : MonoBehaviour
         // If betValue is less than minimum, set to minimum
         if (betValue < minAmount)
         {
-            betValue = minAmount;
-            UpdateBetLabel();
+            selectButton(0);
             return;
         }
 
@@ -103,7 +102,7 @@ public class FunTargetSelectBetManager : MonoBehaviour
                 else
                 {
                     // Already at max - STAY AT MAX - NO LOOP
-                    betValue = maxAmount;
+                    selectButton(i);
                 }
 
                 // Safety clamp - NEVER exceed max
@@ -115,8 +114,7 @@ public class FunTargetSelectBetManager : MonoBehaviour
         }
 
         // If betValue doesn't match exactly, set to max - NO LOOP
-        betValue = maxAmount;
-        UpdateBetLabel();
+        selectButton(betAmount.Length - 1);
     }
 
     /// <summary>
@@ -131,8 +129,7 @@ public class FunTargetSelectBetManager : MonoBehaviour
         // If already at minimum, stay at minimum - NO LOOP
         if (betValue <= minAmount)
         {
-            betValue = minAmount;
-            UpdateBetLabel();
+            selectButton(0);
             return;
         }
 
@@ -157,6 +154,9 @@ public class FunTargetSelectBetManager : MonoBehaviour
                 return;
             }
         }
+
+        // If betValue doesn't match exactly, set to min - NO LOOP
+        selectButton(0);
     }
 
     public void OK()

@@ -44,15 +44,25 @@ public class FunTargetSocketManager : MonoBehaviour
         socket.OnDisconnected += (sender, e) =>
         {
             Debug.Log("?? Disconnected from Socket.IO server: " + e);
+            // A manual disconnect stays disconnected.
+            if (e == DisconnectReason.IOClientDisconnect) return;
             // The reconnect call goes through the queue so the loading overlay is shown on the
             // main thread before the connect attempt starts.
-            mainThreadActions.Enqueue(() =>
+            mainThreadActions.Enqueue(async () =>
             {
                 if (FunTargetUIManager.instance != null) FunTargetUIManager.instance.ShowLoading(true);
+                // After a dropped connection the socket's own reconnection runs; only a disconnect
+                // by the server is reconnected here.
+                if (e != DisconnectReason.IOServerDisconnect && socket.Options.Reconnection) return;
                 Debug.Log("?? Attempting auto reconnect...");
-                // The returned task is not awaited, so a failure here never reaches the catch in
-                // Start.
-                socket.ConnectAsync();
+                try
+                {
+                    await socket.ConnectAsync();
+                }
+                catch (Exception ex)
+                {
+                    Debug.LogError("? Connection failed: " + ex.Message);
+                }
             });
         };
 
@@ -405,7 +415,10 @@ public class FunTargetSocketManager : MonoBehaviour
                 {
                     var bidsList = res.data.bids;
 
-                    if (FunTargetBetManager.instance != null && bidsList != null)
+                    // Only an empty board takes the restore, so a second restore in the same round
+                    // (the button and a reconnect) places nothing again.
+                    if (FunTargetBetManager.instance != null && bidsList != null
+                        && FunTargetBetManager.instance.betData.Count == 0 && FunTargetBetManager.instance.submittedBetData.Count == 0)
                     {
                         long restoreTotalAmount = 0;
                         foreach (var bid in bidsList)
@@ -448,8 +461,6 @@ public class FunTargetSocketManager : MonoBehaviour
                                 // Restored bets store the button index, not the server bidNumber.
                                 restoredBet.bidNumber = machineIndex;
                                 restoredBet.amount = bid.amount;
-                                // Restored bets are appended to betData without clearing it, so
-                                // restoring twice adds the same bids again.
                                 FunTargetBetManager.instance.betData.Add(restoredBet);
                             }
                         }

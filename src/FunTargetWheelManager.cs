@@ -90,6 +90,14 @@ public class FunTargetWheelManager : MonoBehaviour
         CancelInvoke("ToggleFunTargetBlink");
         if (centerAnimationCoroutine != null) StopCoroutine(centerAnimationCoroutine);
         StopStarBlink();
+        // Disabling ends a running spin's coroutine, so its spinner sound and flag end here too
+        // and the next result can spin.
+        if (isSpinning && SoundManager.instance != null)
+        {
+            if (customSpinSound != null) SoundManager.instance.StopCustomSpinner(customSpinSound);
+            else SoundManager.instance.StopSpinner();
+        }
+        isSpinning = false;
     }
 
     public void Spin()

@@ -68,6 +68,7 @@ public class InternetAlertManager : MonoBehaviour
         DOTween.Kill(this, false);
 
         backgroundDimmer.DOFade(1f, fadeDuration);
+        backgroundDimmer.blocksRaycasts = true;
 
         popupPanel.localScale = Vector3.zero;
         reconnectButtonTransform.localScale = Vector3.zero;
@@ -84,9 +85,8 @@ public class InternetAlertManager : MonoBehaviour
 
         seq.AppendInterval(buttonAppearDelay);
 
-        // Join attaches to the last appended item, the interval, so the button grows during the
-        // delay rather than after it.
-        seq.Join(
+        // Appended after the interval, so the button grows once the delay has passed.
+        seq.Append(
             reconnectButtonTransform.DOScale(1f, buttonAppearDuration)
                                     .SetEase(Ease.OutBack)
         );
@@ -98,6 +98,8 @@ public class InternetAlertManager : MonoBehaviour
         DOTween.Kill(this, false);
 
         backgroundDimmer.DOFade(0f, fadeDuration);
+        // The hidden popup stays in the scene, so its dimmer stops catching taps.
+        backgroundDimmer.blocksRaycasts = false;
         popupPanel.DOScale(0f, 0.22f).SetEase(Ease.InBack);
         reconnectButtonTransform.DOScale(0f, 0.18f).SetEase(Ease.InBack);
     }

@@ -9,6 +9,7 @@ public class LoadingManager : MonoBehaviour
     public TMP_Text loadingText;
 
     bool loading;
+    Coroutine dots;
 
     /// <summary>
     /// Last instance to wake wins the static reference.
@@ -36,12 +37,14 @@ public class LoadingManager : MonoBehaviour
 
         loading = true;
         loadingText.gameObject.SetActive(true);
-        StartCoroutine(AnimateDots());
+        dots = StartCoroutine(AnimateDots());
     }
 
     public void HideLoading()
     {
         loading = false;
+        // Stopped here, so a quick show after a hide does not resume the old one beside a new one.
+        if (dots != null) StopCoroutine(dots);
         loadingText.gameObject.SetActive(false);
     }
 

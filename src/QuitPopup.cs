@@ -170,8 +170,9 @@ public class QuitPopup : MonoBehaviour
         // Buttons appear after delay
         seq.AppendInterval(buttonAppearDelay);
 
-        // Join puts both buttons at the same point, so Yes and No scale in together.
-        seq.Join(yesButtonTransform
+        // Yes is appended after the interval and No joined to it, so both scale in together once
+        // the delay has passed.
+        seq.Append(yesButtonTransform
             .DOScale(1f, buttonAppearDuration)
             .SetEase(Ease.OutBack));
 
@@ -183,6 +184,8 @@ public class QuitPopup : MonoBehaviour
     public void HidePopup()
     {
         DOTween.Kill(this);
+        // Yes is disabled while the popup goes, so a second tap cannot run its action again.
+        yesButton.interactable = false;
 
         backgroundDimmer.DOFade(0f, fadeDuration);
 

@@ -106,6 +106,10 @@ public class SoundManager : MonoBehaviour
 
     public void PlayClick()
     {
+        // One button sound a frame: a button's own handler and the scene's listener on every
+        // button both ask for it.
+        if (lastPlayClickFrame == Time.frameCount) return;
+        lastPlayClickFrame = Time.frameCount;
         PlaySound(click);
     }
 
@@ -130,6 +134,8 @@ public class SoundManager : MonoBehaviour
     }
     public void PlayTake()
     {
+        // The take sound is this frame's button sound.
+        lastPlayClickFrame = Time.frameCount;
         PlaySound(take);
     }
 

@@ -33,6 +33,8 @@ public class TimeoutPopup : MonoBehaviour
 
         retryButton.onClick.AddListener(() =>
         {
+            // Disabled so a second tap before the popup is destroyed cannot retry again.
+            retryButton.interactable = false;
             retryButtonTransform.DOPunchScale(
                 new Vector3(punchScale, punchScale, 0),
                 0.25f,

@@ -103,9 +103,11 @@ public class DashTests : GameTest
         Assert.Contains("messageText \"Request Timed Out!", Screen);
         Assert.DoesNotContain(account, Screen);
         GS.instance.URL = Server.Url;
-        Do("click retryButton");
+        int mark = Logged.Length;
+        Do("click retryButton", "click retryButton");
         UntilShown(account);
         Until(() => !Shown("TimeoutPopup(Clone)"), 2, "the popup to close");
+        Assert.Single(Regex.Matches(Logged.Substring(mark), "PROFILE SUCCESS"));
     }
 
     [Theory]
@@ -136,7 +138,8 @@ public class DashTests : GameTest
         Assert.False(Shown("loginPage"));
         Assert.True(PlayerPrefs.HasKey("token"));
         Confirm("logoutButton", "Are you sure you want to logout?");
-        Do("click yesButton");
+        Do("click yesButton", "click yesButton");
+        Assert.Single(Regex.Matches(Logged, "LOGGED OUT"));
         Assert.True(Shown("loginPage"));
         Assert.False(PlayerPrefs.HasKey("token"));
     }

@@ -71,6 +71,13 @@ public class FunRollerTests : GameTest
         Assert.Contains("winningCoinsText \"0\"", Screen);
         Assert.Contains("takeButton [button, disabled]", Screen);
 
+        // Offline the bet raises the internet alert; once reconnected, the hidden alert lets the bet through.
+        mark = Mark();
+        Do("net off", "type betField " + Bet17.Replace("AMOUNT", "10"), "click betButton");
+        Assert.Equal("No internet connection.", Toast(mark));
+        Until(() => Line("reconnectButton") != null, 3, "the internet alert");
+        Do("net on", "click reconnectButton");
+        Game.Run(0.5);
         Assert.Equal("Bets placed successfully", Bet(Bet17.Replace("AMOUNT", "10")));
         UntilShown("coinsText \"989\"");
         Assert.Equal("Insufficient coins", Bet(Bet17.Replace("AMOUNT", "100000")));

@@ -68,6 +68,13 @@ public class FunTargetTests : GameTest
         Until(() => Since(mark, "Bid placed successfully"), 10, "the autosubmitted bid");
         Assert.Equal(999, ServerCoins());
         Assert.Contains("slot1 [button, disabled]", Screen);
+
+        // A manual disconnect stays disconnected.
+        mark = Mark();
+        FunTargetManager.instance.FunTargetSocketManager.Disconnect();
+        Game.Run(1.5);
+        Assert.True(Since(mark, "Disconnected from Socket.IO server: io client disconnect"));
+        Assert.False(Since(mark, "Connected to Socket.IO server!"));
     }
 
     [Fact]
@@ -166,6 +173,11 @@ public class FunTargetTests : GameTest
         UntilText("totalBetAmountText", "55", 3);
         Assert.Equal(Enumerable.Range(1, 10).Select(a => a.ToString()), Enumerable.Range(0, 10).Select(n => Text(Slot(n) + "Amount")));
         Assert.Equal((890 + won).ToString(), Text("scoreValueText"));
+
+        // A second restore in the round, as a reconnect asks for, places nothing again.
+        FunTargetManager.instance.FunTargetSocketManager.GetUserLastBid();
+        Game.Run(0.5);
+        Assert.Equal(("55", (890 + won).ToString()), (Text("totalBetAmountText"), Text("scoreValueText")));
     }
 
     [Fact]
@@ -195,12 +207,22 @@ public class FunTargetTests : GameTest
     }
 
     [Fact]
-    public void HistoryCoinsAndTimerFollowTheirRules()
+    public void AWheelHiddenMidSpinSpinsAgainAndHistoryCoinsAndTimerFollowTheirRules()
     {
         Enter();
         // From the spin to the next round (5.5 s) no timer or history comes to overwrite the calls below.
         int mark = Mark();
         Until(() => Since(mark, "Sound: customSpinSound"), 20, "the spin");
+
+        // Hidden mid-spin, the wheel stops its sound and takes the next result.
+        var wheel = UnityEngine.Object.FindAnyObjectByType<FunTargetWheelManager>();
+        wheel.gameObject.SetActive(false);
+        wheel.gameObject.SetActive(true);
+        Assert.False(SoundManager.instance.sfxSource.isPlaying);
+        wheel.wheelOuterRimSpinDuration = 0.1f;
+        wheel.wheelResultVal = 3;
+        wheel.Spin();
+        Until(() => Since(mark, "Wheel Result = 3"), 2, "the next spin");
         var ui = FunTargetUIManager.instance;
         string History() => string.Join(",", Enumerable.Range(1, 10).Select(i => Text("lastWinRound" + i)).Where(t => t != ""));
         ui.UpdateLastWinRounds(new[] { 0, 0, 3, 0, 12, -1, 7 });

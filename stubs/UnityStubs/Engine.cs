@@ -221,6 +221,7 @@ namespace UnityEngine
     public class CanvasGroup : MonoBehaviour
     {
         public float alpha = 1f;
+        public bool blocksRaycasts = true;
     }
 
     public static class Random
