@@ -100,6 +100,7 @@ public class DashTests : GameTest
         Environment.SetEnvironmentVariable("GAME_SERVER_URL", "http://127.0.0.1:" + LocalHttp.FreePort() + "/");
         StartToDash();
         Until(() => Shown("retryButton"), 5, "the retry button");
+        Game.Run(1);
         Assert.Contains("messageText \"Request Timed Out!", Screen);
         Assert.DoesNotContain(account, Screen);
         GS.instance.URL = Server.Url;

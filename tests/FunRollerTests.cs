@@ -75,7 +75,8 @@ public class FunRollerTests : GameTest
         mark = Mark();
         Do("net off", "type betField " + Bet17.Replace("AMOUNT", "10"), "click betButton");
         Assert.Equal("No internet connection.", Toast(mark));
-        Until(() => Line("reconnectButton") != null, 3, "the internet alert");
+        Game.Run(1);
+        Assert.NotNull(Line("reconnectButton"));
         Do("net on", "click reconnectButton");
         Game.Run(0.5);
         Assert.Equal("Bets placed successfully", Bet(Bet17.Replace("AMOUNT", "10")));
