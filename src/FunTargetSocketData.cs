@@ -84,7 +84,7 @@ public class BidEntry
 }
 
 [Serializable]
-public class UserLastBidData_New
+public class UserLastBidData
 {
     /// <summary>
     /// Written out in full because this file does not import System.Collections.Generic.
@@ -94,11 +94,11 @@ public class UserLastBidData_New
 }
 
 [Serializable]
-public class UserLastBidResponse_New
+public class UserLastBidResponse
 {
     public bool success;
     public string message;
-    public UserLastBidData_New data;
+    public UserLastBidData data;
 }
 
 [Serializable]

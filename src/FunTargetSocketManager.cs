@@ -410,7 +410,7 @@ public class FunTargetSocketManager : MonoBehaviour
             try
             {
                 // A null bids list skips the restore entirely and no coins are deducted.
-                var res = response.GetValue<UserLastBidResponse_New>(0);
+                var res = response.GetValue<UserLastBidResponse>(0);
                 mainThreadActions.Enqueue(() =>
                 {
                     var bidsList = res.data.bids;
