@@ -572,7 +572,7 @@ public class FunRollerApiManager : MonoBehaviour
     /// Table bets are routed through RawBet_A so table input and format-A input map to BetEntry
     /// with one shared switch.
     /// </summary>
-    private FunRollerApiManager.BetEntry ConvertTableFormat(RawBet_Table b)
+    private BetEntry ConvertTableFormat(RawBet_Table b)
     {
         if (b == null || string.IsNullOrWhiteSpace(b.betType)) return null;
 
@@ -629,7 +629,7 @@ public class FunRollerApiManager : MonoBehaviour
     }
 
     // String label to BetEntry
-    private FunRollerApiManager.BetEntry ConvertLabel(string label, float amount)
+    private BetEntry ConvertLabel(string label, float amount)
     {
         if (string.IsNullOrWhiteSpace(label)) return null;
         label = label.Trim();
@@ -670,7 +670,7 @@ public class FunRollerApiManager : MonoBehaviour
         return null;
     }
 
-    private FunRollerApiManager.BetEntry ConvertFormatA(RawBet_A b)
+    private BetEntry ConvertFormatA(RawBet_A b)
     {
         BetEntry entry = new BetEntry { amount = b.chipValue };
 

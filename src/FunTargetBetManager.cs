@@ -417,12 +417,11 @@ public class FunTargetBetManager : MonoBehaviour
         {
             for (int i = 0; i <= 9; i++)
             {
-                // Num Pad Key (256 + i) or Main Keyboard Number (48 + i)
-                int numPadKey = 256 + i;
-                // KeyCode values 48-57 are Alpha0-Alpha9 and 256-265 are Keypad0-Keypad9.
-                KeyCode mainKey = (KeyCode)(48 + i);
+                // Num Pad Key or Main Keyboard Number
+                KeyCode numPadKey = KeyCode.Keypad0 + i;
+                KeyCode mainKey = KeyCode.Alpha0 + i;
 
-                if (Input.GetKeyDown((KeyCode)numPadKey) || Input.GetKeyDown(mainKey))
+                if (Input.GetKeyDown(numPadKey) || Input.GetKeyDown(mainKey))
                 {
                     // Same key-to-slot mapping as the server numbering: key 0 selects slot 9, key
                     // 1 selects slot 0.

@@ -29,7 +29,7 @@ public class UpdateManager : MonoBehaviour
     void Start()
     {
         // The popup appears at start only while this PlayerPrefs key is absent.
-        if (!PlayerPrefs.HasKey("APP_UPDATE_SHOWN_ONCE"))
+        if (!PlayerPrefs.HasKey(AppUpdatePopup.UpdateShownKey))
         {
             ShowUpdatePopup();
         }
