@@ -74,27 +74,26 @@ public class QuitPopup : MonoBehaviour
             }
 
             if (isLogout)
-                               {
-                                   // With no DashManager instance, nothing happens and the popup
-                                   // stays open.
-                                   if (DashManager.instance != null)
-                                   {
-                                       DashManager.instance.LogOut();
-                                       HidePopup();
-                                   }
-                               }
-                               else if (isDelateAccount)
-                               {
-                                   Debug.Log("Delete Account confirmed.");
+            {
+                // With no DashManager instance, nothing happens and the popup stays open.
+                if (DashManager.instance != null)
+                {
+                    DashManager.instance.LogOut();
+                    HidePopup();
+                }
+            }
+            else if (isDelateAccount)
+            {
+                Debug.Log("Delete Account confirmed.");
 
-                                   if (DashManager.instance != null)
-                                   {
-                                       Debug.Log("Calling DelateAccount from DashManager.");
-                                       DashManager.instance.DelateAccount();
-                                       HidePopup();
-                                   }
+                if (DashManager.instance != null)
+                {
+                    Debug.Log("Calling DelateAccount from DashManager.");
+                    DashManager.instance.DelateAccount();
+                    HidePopup();
+                }
 
-                               }
+            }
 
         });
 
