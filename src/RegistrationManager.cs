@@ -70,11 +70,11 @@ public class RegistrationManager : MonoBehaviour
     /// </summary>
     private void OnEnable()
     {
-        cleareFilds();
+        ClearFields();
         ClearErrors();
     }
 
-    void cleareFilds()
+    void ClearFields()
     {
         mobileInput.text = "";
         emailInput.text = "";
@@ -186,7 +186,7 @@ public class RegistrationManager : MonoBehaviour
             passwordError.text = "Please enter password";
             isValid = false;
         }
-        else if (pass.Length < 6 && pass.Length < 10)
+        else if (pass.Length < 6)
         {
             passwordError.text = "Please enter atleast 6 characters password";
             isValid = false;
