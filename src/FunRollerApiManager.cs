@@ -608,10 +608,10 @@ public class FunRollerApiManager : MonoBehaviour
     /// </summary>
     private static int ParseDozenFromTableBet(RawBet_Table b)
     {
-        string lo = (b.betValue ?? string.Empty).Trim().ToUpperInvariant();
-        if (lo.Contains("1ST")) return 1;
-        if (lo.Contains("2ND")) return 2;
-        if (lo.Contains("3RD")) return 3;
+        string betValue = (b.betValue ?? string.Empty).Trim().ToUpperInvariant();
+        if (betValue.Contains("1ST")) return 1;
+        if (betValue.Contains("2ND")) return 2;
+        if (betValue.Contains("3RD")) return 3;
         return 0;
     }
 
@@ -621,10 +621,10 @@ public class FunRollerApiManager : MonoBehaviour
     /// </summary>
     private static int ParseColumnFromTableBet(RawBet_Table b)
     {
-        string lo = (b.betValue ?? string.Empty).Trim();
-        if (lo == "2TO1_TOP") return 1;
-        if (lo == "2TO1_MID") return 2;
-        if (lo == "2TO1_BOT") return 3;
+        string betValue = (b.betValue ?? string.Empty).Trim();
+        if (betValue == "2TO1_TOP") return 1;
+        if (betValue == "2TO1_MID") return 2;
+        if (betValue == "2TO1_BOT") return 3;
         return 0;
     }
 
