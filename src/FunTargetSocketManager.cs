@@ -48,21 +48,14 @@ public class FunTargetSocketManager : MonoBehaviour
             if (e == DisconnectReason.IOClientDisconnect) return;
             // The reconnect call goes through the queue so the loading overlay is shown on the
             // main thread before the connect attempt starts.
-            mainThreadActions.Enqueue(async () =>
+            mainThreadActions.Enqueue(() =>
             {
                 if (FunTargetUIManager.instance != null) FunTargetUIManager.instance.ShowLoading(true);
                 // After a dropped connection the socket's own reconnection runs; only a disconnect
                 // by the server is reconnected here.
                 if (e != DisconnectReason.IOServerDisconnect && socket.Options.Reconnection) return;
                 Debug.Log("?? Attempting auto reconnect...");
-                try
-                {
-                    await socket.ConnectAsync();
-                }
-                catch (Exception ex)
-                {
-                    Debug.LogError("? Connection failed: " + ex.Message);
-                }
+                Connect();
             });
         };
 
