@@ -94,12 +94,9 @@ public static class Game
     // faded out.
     static bool Covered(GameObject go)
     {
-        var drawn = EngineHost.Roots.SelectMany(All).ToList();
+        var drawn = EngineHost.Roots.SelectMany(EngineHost.Tree).ToList();
         return drawn.Skip(drawn.IndexOf(go) + 1).Any(o => o.activeInHierarchy && o.GetComponent<CanvasGroup>() is CanvasGroup group && group.blocksRaycasts);
     }
-
-    static System.Collections.Generic.IEnumerable<GameObject> All(GameObject go) =>
-        new[] { go }.Concat(go.transform.Cast<Transform>().SelectMany(t => All(t.gameObject)));
 
     static bool IsShown(GameObject go) =>
         go.activeInHierarchy && !(go.transform.localScale.x == 0 && go.transform.localScale.y == 0)

@@ -499,7 +499,7 @@ namespace UnityEngine
         static IEnumerable<Component> ActiveBehaviours() =>
             SceneObjects().Where(go => go.activeInHierarchy).SelectMany(go => go.components.ToList()).Where(c => !c.destroyed && c is MonoBehaviour);
 
-        internal static IEnumerable<GameObject> Tree(GameObject go) =>
+        public static IEnumerable<GameObject> Tree(GameObject go) =>
             new[] { go }.Concat(go.transform.children.ToList().SelectMany(t => Tree(t.gameObject)));
 
         internal static void Activate(GameObject go)
